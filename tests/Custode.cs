@@ -31,8 +31,21 @@ class Custode
         P = Process.Start(si);
     }
 
+    public static Dictionary<string, object> Richiesta(string id, string exe, string cartella, params string[] argomenti)
+    {
+        return new Dictionary<string, object> { { "id", id }, { "exe", exe }, { "cartella", cartella }, { "argomenti", argomenti }, { "protezioneOff", true } };
+    }
+
+    // Uno zombie non conta: e' gia' morto.
+    public static bool Vivo(int pid)
+    {
+        try { return !File.ReadAllText("/proc/" + pid + "/stat").Contains(") Z "); }
+        catch (IOException) { return false; }
+    }
+
     public int Fine() { Assert.True(P.WaitForExit(60000)); return P.ExitCode; }
     public Dictionary<string, object> Stato() { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Dir, id + ".json"))); }
+    public void Chiudi() { File.WriteAllText(Path.Combine(Dir, id + ".chiudi"), ""); }
     public string Log() { return File.ReadAllText(Path.Combine(Dir, "log", id + ".log")); }
 
     // Aspetta (al massimo 30 s) che lo stato su disco soddisfi la condizione.

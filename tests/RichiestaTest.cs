@@ -1,18 +1,12 @@
-using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
 public class RichiestaTest
 {
-    static Dictionary<string, object> Richiesta(string id, string exe, string cartella, params string[] argomenti)
-    {
-        return new Dictionary<string, object> { { "id", id }, { "exe", exe }, { "cartella", cartella }, { "argomenti", argomenti }, { "protezioneOff", true } };
-    }
-
     [Fact]
     public void RichiestaSbagliataEsceConDueSenzaStato()
     {
-        foreach (var c in new[] { new Custode(null), new Custode(Richiesta("Non Valido", "/bin/true", "/tmp")) })
+        foreach (var c in new[] { new Custode(null), new Custode(Custode.Richiesta("Non Valido", "/bin/true", "/tmp")) })
         {
             Assert.Equal(2, c.Fine());
             Assert.Empty(Directory.GetFiles(c.Dir, "*.json"));
@@ -25,7 +19,7 @@ public class RichiestaTest
     [InlineData("/bin/true", "/tmp", "/HOME/PROVA/salvataggio")]
     public void PercorsoNelProfiloRifiutato(string exe, string cartella, string argomento)
     {
-        var c = new Custode(Richiesta("profilo", exe, cartella, argomento), "/home/prova");
+        var c = new Custode(Custode.Richiesta("profilo", exe, cartella, argomento), "/home/prova");
         Assert.Equal(1, c.Fine());
         var s = c.Stato();
         string rifiutato = exe.Contains("prova") ? exe : cartella.Contains("prova") ? cartella : argomento;
