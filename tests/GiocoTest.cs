@@ -26,6 +26,7 @@ public class GiocoTest
         Assert.Equal("fermo", s["stato"]);
         Assert.Equal("il gioco si e' chiuso da solo", s["chiusoDa"]);
         Assert.Equal(7, s["codiceUscita"]);
+        Assert.Equal(2, s["processiTotali"]);
         Assert.Contains(((ArrayList)s["processiVisti"]).Cast<string>(), v => v.StartsWith(s["pid"] + " "));
         Assert.Contains("processo nel job: " + s["pid"], c.Log());
     }
