@@ -14,15 +14,14 @@ public class RichiestaTest
     }
 
     [Theory]
-    [InlineData("/home/prova/gioco", "/tmp", "x")]
-    [InlineData("/bin/true", "/home/prova/dati", "x")]
-    [InlineData("/bin/true", "/tmp", "/HOME/PROVA/salvataggio")]
-    public void PercorsoNelProfiloRifiutato(string exe, string cartella, string argomento)
+    [InlineData("/home/prova/gioco", "/tmp", "x", "/home/prova/gioco")]
+    [InlineData("/bin/true", "/home/prova/dati", "x", "/home/prova/dati")]
+    [InlineData("/bin/true", "/tmp", "/HOME/PROVA/salvataggio", "/HOME/PROVA/salvataggio")]
+    public void PercorsoNelProfiloRifiutato(string exe, string cartella, string argomento, string rifiutato)
     {
         var c = new Custode(Custode.Richiesta("profilo", exe, cartella, argomento), "/home/prova");
         Assert.Equal(1, c.Fine());
         var s = c.Stato();
-        string rifiutato = exe.Contains("prova") ? exe : cartella.Contains("prova") ? cartella : argomento;
         Assert.Equal("fermo", s["stato"]);
         Assert.Equal("percorso nel profilo di beltator non ammesso: " + rifiutato, s["errore"]);
         Assert.Null(s["pid"]);
