@@ -42,9 +42,17 @@ static class Programma
         // UTF-8 without a BOM. Readers only ever see the old file or the complete new one, never a
         // half-written one.
         File.WriteAllText(tmp, json.Serialize(s), new UTF8Encoding(false));
-        // File.Replace fails if the target is missing, so the first write uses Move instead.
-        if (File.Exists(fStato)) File.Replace(tmp, fStato, null);
-        else File.Move(tmp, fStato);
+        // File.Replace fails if the target is missing, so the first write uses Move instead. It also
+        // fails with a sharing error while a reader holds the file open: the write is then tried
+        // again for up to a second, and after that left to the next one.
+        for (int i = 1; ; i++)
+            try
+            {
+                if (File.Exists(fStato)) File.Replace(tmp, fStato, null);
+                else File.Move(tmp, fStato);
+                return;
+            }
+            catch (IOException e) { if (i == 10) { Nota("stato non scritto: " + e.Message); return; } Thread.Sleep(100); }
     }
 
     static int[] Pids()
