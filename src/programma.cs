@@ -303,7 +303,7 @@ static class Programma
         }
 
         var visti = new HashSet<int>();
-        DateTime t1 = DateTime.Now, t5 = DateTime.MinValue;
+        DateTime tStato = DateTime.Now, t5 = DateTime.MinValue;
         while (true)
         {
             int[] pids = Pids(); int[] c0 = Conteggi();
@@ -328,7 +328,7 @@ static class Programma
             // custode chiude il gioco.
             if ((DateTime.Now - t5).TotalSeconds >= 2) { t5 = DateTime.Now; if (PermessoScaduto()) { Nota("permesso scaduto: il launcher non lo rinnova piu'. Chiudo il gioco."); Chiudi(); if (((string)s["chiusoDa"] ?? "").StartsWith("permesso")) continue; s["chiusoDa"] = "permesso scaduto (launcher assente): " + s["chiusoDa"]; continue; } }
             // Lo stato su disco si aggiorna ogni due secondi.
-            if ((DateTime.Now - t1).TotalSeconds >= 2) { ScriviStato(); t1 = DateTime.Now; }
+            if ((DateTime.Now - tStato).TotalSeconds >= 2) { ScriviStato(); tStato = DateTime.Now; }
             Thread.Sleep(500);
         }
 
