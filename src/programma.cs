@@ -286,9 +286,9 @@ static class Programma
             foreach (string c in percorsi)
                 if (profilo.Length > 0 && c.IndexOf(profilo, StringComparison.OrdinalIgnoreCase) >= 0) throw new Exception("percorso nel profilo di beltator non ammesso: " + c);
             // The program path is only wrapped in quotes, never escaped.
-            var bit = new List<string> { "\"" + (string)r["exe"] + "\"" };
-            foreach (string a in argomenti) bit.Add(Quota(a));
-            string cmd = string.Join(" ", bit);
+            var pezzi = new List<string> { "\"" + (string)r["exe"] + "\"" };
+            foreach (string a in argomenti) pezzi.Add(Quota(a));
+            string cmd = string.Join(" ", pezzi);
             Avvia(r, cmd);
             s["utenteSid"] = SidUtente();
             Nota("avviato pid " + s["pid"] + ", utente " + s["utenteSid"] + ": " + cmd);
@@ -306,8 +306,8 @@ static class Programma
         DateTime tStato = DateTime.Now, t5 = DateTime.MinValue;
         while (true)
         {
-            int[] pids = Pids(); int[] c0 = Conteggi();
-            s["processiTotali"] = c0[0]; s["processiAttivi"] = c0[1];
+            int[] pids = Pids(); int[] conteggi = Conteggi();
+            s["processiTotali"] = conteggi[0]; s["processiAttivi"] = conteggi[1];
             double tg = Math.Round((DateTime.Now - t0).TotalSeconds, 1);
             foreach (int p in pids)
                 if (visti.Add(p))
