@@ -286,7 +286,7 @@ static class Programma
             foreach (string c in percorsi)
                 if (profilo.Length > 0 && c.IndexOf(profilo, StringComparison.OrdinalIgnoreCase) >= 0) throw new Exception("percorso nel profilo di beltator non ammesso: " + c);
             // The program path is only wrapped in quotes, never escaped.
-            var pezzi = new List<string> { "\"" + (string)r["exe"] + "\"" };
+            var pezzi = new List<string> { "\"" + r["exe"] + "\"" };
             foreach (string a in argomenti) pezzi.Add(Quota(a));
             string cmd = string.Join(" ", pezzi);
             Avvia(r, cmd);
